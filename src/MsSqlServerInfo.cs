@@ -270,7 +270,7 @@ namespace MsSqlServerInfo
                 // SMO status text such as "Normal, AutoClosed" parses into the matching flags
                 // because the names agree.
                 DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), status.ToString());
-                databaseInfo.Status = Enum.GetName(typeof(DatabaseStatus),databaseStatus);
+                databaseInfo.Status = databaseStatus.ToString();
                 // Other properties are read only for databases in Normal state, since SMO may fail
                 // on them for unavailable databases; the rest keep the constructor defaults.
                 if ((databaseStatus & DatabaseStatus.Normal) == DatabaseStatus.Normal)
@@ -412,7 +412,7 @@ namespace MsSqlServerInfo
                 try
                 {
                     DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), status.ToString());
-                    databaseInfo.Status = Enum.GetName(typeof(DatabaseStatus), databaseStatus);
+                    databaseInfo.Status = databaseStatus.ToString();
                 }
                 catch
                 {

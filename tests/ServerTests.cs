@@ -90,6 +90,13 @@ namespace MsSqlServerInfo.Tests
             Assert.Equal("Offline", archive.Status);
             Assert.Equal(0, archive.Size);
 
+            // 0x201: a combination of flags still reads by name and still gets its sizes.
+            DatabaseInfo sleeping = databases[3];
+            Assert.Equal("Normal, AutoClosed", sleeping.Status);
+            Assert.True(sleeping.CaseSensitive);
+            Assert.Equal(version8 ? 2048 : 256, sleeping.Size);
+            Assert.Equal(version8 ? -1 : 100, sleeping.DataSpaceUsage);
+
             Assert.Equal("Version100", databases[4].CompatibilityLevel);
 
             DatabaseInfo orphan = databases[5];
