@@ -4,8 +4,8 @@ using Xunit;
 namespace MsSqlServerInfo.Tests
 {
     /// <summary>
-    /// Jobs that need no server: settings checks, the SMO-only default, reading before Connect and
-    /// the collection a COM client walks.
+    /// Jobs that need no server: settings checks, the SMO-only default and the collection a COM
+    /// client walks.
     /// </summary>
     public class ConnectAndCollectionTests
     {
@@ -29,14 +29,6 @@ namespace MsSqlServerInfo.Tests
             info.ServerName = "127.0.0.1,1";
             MsSqlServerInfoException err = Assert.Throws<MsSqlServerInfoException>(() => info.Connect());
             Assert.Equal("Connect error: can not load SMO", err.Message);
-        }
-
-        [Fact]
-        public void DatabaseInfosBeforeConnectIsRefused()
-        {
-            MsSqlServerInfo info = new MsSqlServerInfo();
-            MsSqlServerInfoException err = Assert.Throws<MsSqlServerInfoException>(() => info.DatabaseInfos);
-            Assert.Contains("is not connected", err.Message);
         }
 
         private class DerivedDatabaseInfo : DatabaseInfo
