@@ -693,7 +693,8 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
                     _smo = Assembly.Load(string.Format(connectionString, "Microsoft.SqlServer.Smo", assemblyVersion, assemblyPKey));
                 }
 
-                return true;
+                // A partial-name load gives null when SMO is not installed.
+                return _connectionInfo != null && _smo != null;
             }
             catch (Exception err)
             {
