@@ -774,6 +774,8 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
             }
             catch (Exception err)
             {
+                // A connection that did not open must not be taken for the one to query.
+                connectionSqlClient = null;
                 loadException = err;
                 return false;
             }
