@@ -16,7 +16,7 @@ namespace MsSqlServerInfo
 
     /// <summary>
     /// Names are built as "Version" plus the server's level number, so a level without a member
-    /// here fails to parse.
+    /// here fails to parse and is reported as Version100.
     /// </summary>
     public enum CompatibilityLevel
     {
@@ -278,8 +278,15 @@ namespace MsSqlServerInfo
                     databaseInfo.Collation = (string)databaseType.GetProperty("Collation").GetValue(database, null);
 
                     Object compatibilityLevel = databaseType.GetProperty("CompatibilityLevel").GetValue(database, null);
-                    CompatibilityLevel compatiblility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compatibilityLevel.ToString());
-                    databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatiblility);
+                    try
+                    {
+                        CompatibilityLevel compatiblility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compatibilityLevel.ToString());
+                        databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatiblility);
+                    }
+                    catch
+                    {
+                        databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), CompatibilityLevel.Version100);
+                    }
 
                     databaseInfo.CreateDate = (DateTime)databaseType.GetProperty("CreateDate").GetValue(database, null);
 
