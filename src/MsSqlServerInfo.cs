@@ -610,7 +610,7 @@ FROM dbo.sysfiles";
                 else
                 {
                     // The text compare tests the current database's collation: 1 means
-                    // case-sensitive. Size here is a plain page sum, not converted to KB like on
+                    // case-sensitive. Size here is a plain page sum, converted to KB below as on
                     // version 8.
                     dbCommand.CommandText = "use [" + quotedName +@"]
 SELECT
@@ -630,6 +630,11 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
                         // database.
                         AddDatabaseInfoEx(dr, dbInfo);
                     }
+                }
+
+                if (iSQLServerVersion != 8)
+                {
+                    dbInfo.Size = dbInfo.Size * (8192.0 / 1024.0);
                 }
             }
         }

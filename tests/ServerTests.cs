@@ -83,7 +83,7 @@ namespace MsSqlServerInfo.Tests
             Assert.False(sales.AutoShrink);
             Assert.True(sales.AutoUpdateStatistics);
             Assert.True(sales.CaseSensitive);
-            Assert.Equal(version8 ? 10240 : 1280, sales.Size);
+            Assert.Equal(10240, sales.Size);
             Assert.Equal(version8 ? -1 : 900, sales.DataSpaceUsage);
 
             DatabaseInfo archive = databases[2];
@@ -94,7 +94,7 @@ namespace MsSqlServerInfo.Tests
             DatabaseInfo sleeping = databases[3];
             Assert.Equal("Normal, AutoClosed", sleeping.Status);
             Assert.True(sleeping.CaseSensitive);
-            Assert.Equal(version8 ? 2048 : 256, sleeping.Size);
+            Assert.Equal(2048, sleeping.Size);
             Assert.Equal(version8 ? -1 : 100, sleeping.DataSpaceUsage);
 
             Assert.Equal("Version100", databases[4].CompatibilityLevel);
@@ -106,7 +106,7 @@ namespace MsSqlServerInfo.Tests
 
             DatabaseInfo oddName = databases[6];
             Assert.Equal("Odd]Name", oddName.Name);
-            Assert.Equal(version8 ? 3072 : 384, oddName.Size);
+            Assert.Equal(3072, oddName.Size);
         }
 
         [Fact]
