@@ -575,11 +575,11 @@ from sys.databases d";
             {
                 try
                 {
-                    // Only a status of exactly Offline is skipped; a combined status such as
-                    // "Offline, AutoClosed" still gets queried.
+                    // A database with any Inaccessible flag, alone or combined as in
+                    // "Offline, AutoClosed", cannot be opened and is skipped.
                     Object status = dbInfo.Status;
                     DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), status.ToString());
-                    if (databaseStatus == DatabaseStatus.Offline)
+                    if ((databaseStatus & DatabaseStatus.Inaccessible) != 0)
                     {
                         continue;
                     }

@@ -87,7 +87,7 @@ namespace MsSqlServerInfo.Tests
             Assert.Equal(version8 ? -1 : 900, sales.DataSpaceUsage);
 
             DatabaseInfo archive = databases[2];
-            Assert.Equal("Offline", archive.Status);
+            Assert.Equal("Offline, AutoClosed", archive.Status);
             Assert.Equal(0, archive.Size);
 
             // 0x201: a combination of flags still reads by name and still gets its sizes.

@@ -286,6 +286,14 @@ namespace SqlServerStandIn
                     return;
                 }
 
+                // Like a server, only an online (Normal) database can be opened.
+                if ((int.Parse(database[1], CultureInfo.InvariantCulture) & 1) == 0)
+                {
+                    response.Error(942, 14, string.Format("Database '{0}' cannot be opened because it is offline.", name));
+                    response.Done(TdsResponse.DoneError, 0);
+                    return;
+                }
+
                 // A _CS_ collation compares 'a' and 'A' as different; version 8 counts the size
                 // in KB and has no data space figure.
                 double pages = double.Parse(database[10], CultureInfo.InvariantCulture);
