@@ -208,7 +208,7 @@ namespace MsSqlServerInfo
 
                 // The flag is set even if no source was available, so a failed load is never
                 // retried on the same instance.
-                if (_isDatabaseInfosInialized == false)
+                if (_isDatabaseInfosInitialized == false)
                 {
                     if (serverSmo != null)
                     {
@@ -223,7 +223,7 @@ namespace MsSqlServerInfo
                         FillDatabaseInfosWithoutSMO(connectionOleDB.CreateCommand());
                     }
 
-                    _isDatabaseInfosInialized = true;
+                    _isDatabaseInfosInitialized = true;
                 }
 
                 return _databaseInfos;
@@ -280,8 +280,8 @@ namespace MsSqlServerInfo
                     Object compatibilityLevel = databaseType.GetProperty("CompatibilityLevel").GetValue(database, null);
                     try
                     {
-                        CompatibilityLevel compatiblility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compatibilityLevel.ToString());
-                        databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatiblility);
+                        CompatibilityLevel compatibility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compatibilityLevel.ToString());
+                        databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatibility);
                     }
                     catch
                     {
@@ -450,8 +450,8 @@ namespace MsSqlServerInfo
             try
             {
                 Object compLevel = sCompatLevel;
-                CompatibilityLevel compatiblility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compLevel.ToString());
-                databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatiblility);
+                CompatibilityLevel compatibility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compLevel.ToString());
+                databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatibility);
             }
             catch
             {
@@ -672,14 +672,14 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
         /// <summary>
         /// If value of variable true, all databases loaded already
         /// </summary>
-        private bool _isDatabaseInfosInialized = false;
+        private bool _isDatabaseInfosInitialized = false;
 
 
         /// <summary>
         /// Loads ConnectionInfo and Smo at the same version and key token as the registered Server
         /// COM type, and falls back to a partial-name load when none is registered.
         /// </summary>
-        private bool TryLoadSMOAsseblies(out Exception loadException)
+        private bool TryLoadSMOAssemblies(out Exception loadException)
         {
             try
             {
@@ -719,9 +719,9 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
         /// Builds the SMO server without contacting it; a failure to connect shows only when the
         /// database list is first read.
         /// </summary>
-        private bool ConectBySMO(string serverName, string userName, string password, out Exception loadException)
+        private bool ConnectBySMO(string serverName, string userName, string password, out Exception loadException)
         {
-            if (TryLoadSMOAsseblies(out loadException) == false)
+            if (TryLoadSMOAssemblies(out loadException) == false)
             {
                 return false;
             }
@@ -829,7 +829,7 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
             Exception err = null;
             try
             {
-                bool connectionResult = ConectBySMO(serverName, userName, password, out err);
+                bool connectionResult = ConnectBySMO(serverName, userName, password, out err);
                 if (connectionResult)
                 {
                     return;
@@ -937,8 +937,8 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
                 throw new ArgumentNullException("name");
             }
 
-            DatabaseInfos datatabaseInfos = DatabaseInfos;
-            foreach (DatabaseInfo databaseInfo in datatabaseInfos)
+            DatabaseInfos databaseInfos = DatabaseInfos;
+            foreach (DatabaseInfo databaseInfo in databaseInfos)
             {
                 if (string.CompareOrdinal(databaseInfo.Name, name) == 0)
                 {
