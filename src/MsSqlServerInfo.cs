@@ -685,7 +685,7 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
             {
                 loadException = null;
 
-                string connectionString =  "{0}, Version={1}, Culture=neutral, PublicKeyToken={2}";
+                string assemblyNameFormat = "{0}, Version={1}, Culture=neutral, PublicKeyToken={2}";
                 Type serverType = Type.GetTypeFromProgID("Microsoft.SqlServer.Management.Smo.Server");
                 if (serverType == null)
                 {
@@ -701,8 +701,8 @@ sys.allocation_units AS a INNER JOIN sys.partitions AS p ON (a.type = 2 AND p.pa
 
                     string assemblyPKey = assemblyName.Substring(assemblyName.IndexOf("PublicKeyToken="));
                     assemblyPKey = assemblyPKey.Substring(assemblyPKey.IndexOf("=") + 1).Trim();
-                    _connectionInfo = Assembly.Load(string.Format(connectionString, "Microsoft.SqlServer.ConnectionInfo", assemblyVersion, assemblyPKey));
-                    _smo = Assembly.Load(string.Format(connectionString, "Microsoft.SqlServer.Smo", assemblyVersion, assemblyPKey));
+                    _connectionInfo = Assembly.Load(string.Format(assemblyNameFormat, "Microsoft.SqlServer.ConnectionInfo", assemblyVersion, assemblyPKey));
+                    _smo = Assembly.Load(string.Format(assemblyNameFormat, "Microsoft.SqlServer.Smo", assemblyVersion, assemblyPKey));
                 }
 
                 // A partial-name load gives null when SMO is not installed.
