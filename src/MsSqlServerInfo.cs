@@ -415,10 +415,9 @@ namespace MsSqlServerInfo
             // is mapped to "Unknown" too.
             if (iStatus != 0)
             {
-                Object status = iStatus;
                 try
                 {
-                    DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), status.ToString());
+                    DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), iStatus.ToString());
                     databaseInfo.Status = databaseStatus.ToString();
                 }
                 catch
@@ -449,8 +448,7 @@ namespace MsSqlServerInfo
             string sCompatLevel = "Version" + DBToString(dr, "CompatibilityLevel", "100");
             try
             {
-                Object compLevel = sCompatLevel;
-                CompatibilityLevel compatibility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), compLevel.ToString());
+                CompatibilityLevel compatibility = (CompatibilityLevel)Enum.Parse(typeof(CompatibilityLevel), sCompatLevel);
                 databaseInfo.CompatibilityLevel = Enum.GetName(typeof(CompatibilityLevel), compatibility);
             }
             catch
@@ -577,19 +575,17 @@ from sys.databases d";
                 {
                     // A database with any Inaccessible flag, alone or combined as in
                     // "Offline, AutoClosed", cannot be opened and is skipped.
-                    Object status = dbInfo.Status;
-                    DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), status.ToString());
+                    DatabaseStatus databaseStatus = (DatabaseStatus)Enum.Parse(typeof(DatabaseStatus), dbInfo.Status);
                     if ((databaseStatus & DatabaseStatus.Inaccessible) != 0)
                     {
                         continue;
                     }
 
                 }
-                catch (Exception err)
+                catch
                 {
                     // A status that cannot be parsed, such as "Unknown", makes the database be
                     // skipped.
-                    string error = err.Message;
                     continue;
                 }
 
